@@ -1,8 +1,8 @@
 namespace DalnoRex.Core;
 
-public enum BackView { Home, Section, Search, Settings }
+public enum BackView { Home, Section, Search, Settings, Detail }
 
-public enum BackAction { None, GoHome, CloseDialog }
+public enum BackAction { None, GoHome, CloseDialog, GoBack }
 
 public enum PlayerGestureAction { None, ToggleFullscreen, ExitFullscreen, ClosePlayer }
 

@@ -15,6 +15,7 @@ public static class BackGestures
         BackView.Section => BackAction.GoHome,
         BackView.Search => BackAction.GoHome,
         BackView.Settings => BackAction.CloseDialog,
+        BackView.Detail => BackAction.GoBack,
         _ => BackAction.None
     };
 

@@ -6,7 +6,7 @@ namespace DalnoRex.Core
         public const int WmSysKeyDown = 0x0104;
         public const int WmLButtonDblClk = 0x0203;
         public const int WmXButtonDown = 0x020B;
-        public const int WmAppCommand = 0x031D;
+        public const int WmAppCommand = 0x0319;
         public const int VkEscape = 0x1B;
         public const int VkF = 0x46;
         public const int XButton1 = 1;
