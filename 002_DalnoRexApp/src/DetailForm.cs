@@ -18,9 +18,10 @@ internal sealed class DetailForm : Form
     public FavoritesStore? Favorites { get; set; }
 
     /// <summary>Filme com botão Ver agora (mostra progresso se existir).</summary>
-    public DetailForm(AppState state, M3u.Item movie)
+    public DetailForm(AppState state, M3u.Item movie, FavoritesStore? favorites = null)
     {
         _state = state;
+        Favorites = favorites;
         _movie = movie;
         BuildCommon(movie.Name, movie.Group, movie.Logo, "Filme");
 
@@ -48,9 +49,10 @@ internal sealed class DetailForm : Form
     }
 
     /// <summary>Série com lista de episódios e botão Ver episódio.</summary>
-    public DetailForm(AppState state, SeriesGrouper.Group series)
+    public DetailForm(AppState state, SeriesGrouper.Group series, FavoritesStore? favorites = null)
     {
         _state = state;
+        Favorites = favorites;
         _series = series;
         BuildCommon(series.BaseName, series.GroupTitle, series.Logo, "Série");
 
@@ -89,8 +91,7 @@ internal sealed class DetailForm : Form
 
     private void AddFavButton(Func<FavoriteEntry> prototype)
     {
-        // The button exists only if Favorites was already assigned when this runs inside the
-        // constructor.
+        // The button exists only when the caller handed a FavoritesStore to the constructor.
         if (Favorites == null) return;
         _favBtn = Theme.DarkButton("★ Favorito", 130);
         _favBtn.Location = new Point(458, 357);

@@ -29,11 +29,15 @@ internal static class PanelConfigService
     /// </summary>
     private static readonly TimeSpan FetchTimeout = TimeSpan.FromSeconds(4);
 
+    /// <summary>URL do painel: a do cofre; sem ela, a variável de ambiente DALNOREX_PANEL.</summary>
+    public static string? PanelBaseUrl =>
+        ConfigVault.GetPanelBaseUrl() ?? Environment.GetEnvironmentVariable("DALNOREX_PANEL");
+
     /// <summary>Decisão a partir da URL do painel ou do cache.</summary>
     public static async Task<PanelLoadResult> LoadAsync()
     {
         // sem URL segue o guardado na máquina
-        string? baseUrl = ConfigVault.GetPanelBaseUrl();
+        string? baseUrl = PanelBaseUrl;
         if (!string.IsNullOrWhiteSpace(baseUrl))
         {
             baseUrl = baseUrl.TrimEnd('/');
