@@ -18,8 +18,10 @@ for id in 101 102 103; do
 done
 for id in 202 203 301 302 303; do video "$id.mp4" 60 $((id * 2)) -movflags +faststart; done
 video 201-plain.mkv 60 500
-printf '1\n00:00:00,500 --> 00:00:59,000\nHello, this is the English track.\n' > "$out/en.srt"
-printf '1\n00:00:00,500 --> 00:00:59,000\nOlá, esta é a faixa em português.\n' > "$out/pt.srt"
+for s in $(seq 0 2 58); do
+  printf '%d\n00:00:%02d,000 --> 00:00:%02d,900\nHello, this is the English track.\n\n' $((s + 1)) "$s" $((s + 1)) >> "$out/en.srt"
+  printf '%d\n00:00:%02d,000 --> 00:00:%02d,900\nOlá, esta é a faixa em português.\n\n' $((s + 1)) "$s" $((s + 1)) >> "$out/pt.srt"
+done
 ffmpeg -v error -y -i "$out/201-plain.mkv" -i "$out/en.srt" -i "$out/pt.srt" -map 0 -map 1 -map 2 -c copy -c:s srt \
   -metadata:s:s:0 language=eng -metadata:s:s:0 title=English \
   -metadata:s:s:1 language=por -metadata:s:s:1 title=Português "$out/201.mkv"

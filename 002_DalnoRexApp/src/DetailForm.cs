@@ -129,9 +129,9 @@ internal sealed class DetailForm : Form
         Controls.Add(pic);
         if (logo.Length > 0)
         {
-            // The logo loads off the UI thread; the result is marshalled back and dropped if the
-            // box is gone.
-            _ = Task.Run(async () =>
+            // The logo loads off the UI thread once the form has a handle to marshal back to; the
+            // result is dropped if the box is gone.
+            Load += (_, _) => Task.Run(async () =>
             {
                 var img = await ImageCache.LoadAsync(logo);
                 // BeginInvoke throws once the form's handle is destroyed; that case is ignored.

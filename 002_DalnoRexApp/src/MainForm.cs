@@ -439,6 +439,8 @@ internal sealed class MainForm : Form
             _player.SetMode(_modeBeforeFullscreen);
         }
         LayoutViews();
+        // A troca de borda recria a janela; o foco volta ao player para as teclas lhe chegarem.
+        _player.Focus();
         _player.ReattachVideo();
     }
 

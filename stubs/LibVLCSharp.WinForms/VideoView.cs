@@ -25,7 +25,12 @@ public class VideoView : Control
     {
         if (_player == null) return;
         if (Environment.OSVersion.Platform == PlatformID.Win32NT) _player.Hwnd = window;
-        else _player.XWindow = (uint)window.ToInt64();
+        else
+        {
+            // libVLC's own X window would otherwise take the keys and clicks meant for this control.
+            _player.EnableKeyInput = _player.EnableMouseInput = false;
+            _player.XWindow = (uint)window.ToInt64();
+        }
     }
 
     protected override void OnHandleCreated(EventArgs e)
