@@ -117,11 +117,8 @@ internal sealed class MainForm : Form
             a => { if (a == BackAction.GoHome) GoHome(); },
             () => _player.Mode == SurfaceMode.Fullscreen);
         Application.AddMessageFilter(backFilter);
-        FormClosed += (_, _) =>
-        {
-            Application.RemoveMessageFilter(backFilter);
-            _clockTimer.Stop();
-        };
+        FormClosed += (_, _) => Application.RemoveMessageFilter(backFilter);
+        Disposed += (_, _) => _clockTimer.Dispose();
 
         Shown += async (_, _) =>
         {
