@@ -22,7 +22,7 @@ for s in $(seq 0 2 58); do
   printf '%d\n00:00:%02d,000 --> 00:00:%02d,900\nHello, this is the English track.\n\n' $((s + 1)) "$s" $((s + 1)) >> "$out/en.srt"
   printf '%d\n00:00:%02d,000 --> 00:00:%02d,900\nOlá, esta é a faixa em português.\n\n' $((s + 1)) "$s" $((s + 1)) >> "$out/pt.srt"
 done
-ffmpeg -v error -y -i "$out/201-plain.mkv" -i "$out/en.srt" -i "$out/pt.srt" -map 0 -map 1 -map 2 -c copy -c:s srt \
+ffmpeg -v error -y -i "$out/201-plain.mkv" -i "$out/en.srt" -i "$out/pt.srt" -map 0 -map 1 -map 2 -c copy -c:s srt -disposition:s 0 \
   -metadata:s:s:0 language=eng -metadata:s:s:0 title=English \
   -metadata:s:s:1 language=por -metadata:s:s:1 title=Português "$out/201.mkv"
 rm -f "$out/201-plain.mkv" "$out/en.srt" "$out/pt.srt"

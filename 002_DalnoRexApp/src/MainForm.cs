@@ -188,7 +188,7 @@ internal sealed class MainForm : Form
         _playerHost.Bounds = _player.Mode switch
         {
             SurfaceMode.Fullscreen => new Rectangle(0, 0, w, h),
-            SurfaceMode.Mini => new Rectangle(w - 400, h - 270, 384, 254),
+            SurfaceMode.Mini => new Rectangle(w - 400, 80, 384, 254),
             _ => new Rectangle(0, NavHeight, w, h - NavHeight),
         };
         _nav.BringToFront();
@@ -483,7 +483,6 @@ internal sealed class MainForm : Form
         {
             _state.LogoutRequested = true;
             dlg.Close();
-            Close();
         };
         var close = Theme.GoldButton("Fechar", 150);
         close.Location = new Point(200, 160);
@@ -495,6 +494,8 @@ internal sealed class MainForm : Form
         Application.AddMessageFilter(filter);
         dlg.FormClosed += (_, _) => Application.RemoveMessageFilter(filter);
         dlg.ShowDialog(this);
+        // Fecha-se depois do diálogo, fora do ciclo modal dele.
+        if (_state.LogoutRequested) Close();
     }
 
     // ===== Renovação =====
