@@ -21,13 +21,20 @@ internal static class ImageCache
             using (var sha = SHA256.Create())
                 name = BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(url))).Replace("-", "");
             var path = Path.Combine(LocalStore.ImageCacheDir, name);
-            if (File.Exists(path)) return Image.FromStream(new MemoryStream(File.ReadAllBytes(path)));
+            if (File.Exists(path)) return Decode(File.ReadAllBytes(path));
             var bytes = await Http.GetByteArrayAsync(url);
             // Só se guarda o que abre como imagem.
-            var img = Image.FromStream(new MemoryStream(bytes));
+            var img = Decode(bytes);
             File.WriteAllBytes(path, bytes);
             return img;
         }
         catch { return null; }
+    }
+
+    /// <summary>Uma cópia já descodificada: no Mono, a imagem presa ao stream, vinda de outra thread, não se desenha.</summary>
+    private static Image Decode(byte[] bytes)
+    {
+        using var src = Image.FromStream(new MemoryStream(bytes));
+        return new Bitmap(src);
     }
 }

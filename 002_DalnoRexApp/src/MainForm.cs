@@ -100,6 +100,7 @@ internal sealed class MainForm : Form
         _search.Controls.Add(_results);
         _search.Controls.Add(_query);
 
+        _favorites.Changed += RefreshRows;
         _playerHost = new Panel { BackColor = Color.Black, Visible = false };
         _player = CreatePlayer();
 
