@@ -59,9 +59,8 @@ public class AppTests
     }
 
     [Fact]
-    public void FilmDetailResumesTogglesFavouriteAndPlays()
+    public void FilmDetailResumesTogglesFavouriteAndPlays() => TestEnv.OnUi(() =>
     {
-        TestEnv.Ui();
         var movie = M3u.Parse("#EXTINF:-1 group-title=\"Ação\",Rio\nhttp://h/movie/u/p/7.mp4").Single();
         LocalStore.SavePositions(new() { [movie.Url] = new LocalStore.PositionEntry { Pos = 65_000, Len = 600_000 } });
         var favs = new FavoritesStore();
@@ -74,12 +73,11 @@ public class AppTests
         TestEnv.Button(form, "Continuar (1:05)").PerformClick();
         Assert.Equal(movie.Url, played!.Single().Url);
         Assert.False(form.Visible);
-    }
+    });
 
     [Fact]
-    public void SeriesDetailListsEpisodesAndPlaysTheSelectedOne()
+    public void SeriesDetailListsEpisodesAndPlaysTheSelectedOne() => TestEnv.OnUi(() =>
     {
-        TestEnv.Ui();
         var group = SeriesGrouper.Build(M3u.Parse(CoreTests.Playlist)).Single();
         int index = -1;
         List<PlayEntry>? queue = null;
@@ -92,7 +90,7 @@ public class AppTests
         Assert.Equal(1, index);
         Assert.Equal(new[] { "Casa S01E01", "Casa S01E02" }, queue!.Select(e => e.Title));
         Assert.DoesNotContain(TestEnv.All<Button>(form), b => b.Text.StartsWith("★"));
-    }
+    });
 
     [Fact]
     public async Task ImageCacheServesASecondLoadFromDisk()

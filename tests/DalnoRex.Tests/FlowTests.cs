@@ -9,7 +9,7 @@ namespace DalnoRex.Tests;
 /// <summary>The program's jobs through its own forms, under Xvfb, against the stand-in server.</summary>
 public class FlowTests
 {
-    public FlowTests() => TestEnv.Ui();
+    public FlowTests() => TestEnv.Init();
 
     private static MainForm Main(string playlist = CoreTests.Playlist, DateTime? expiry = null)
     {
@@ -24,7 +24,7 @@ public class FlowTests
     }
 
     [Fact]
-    public void PanelMaintenanceBlocksUntilTheConfigClears()
+    public void PanelMaintenanceBlocksUntilTheConfigClears() => TestEnv.OnUi(() =>
     {
         var root = Path.Combine(Path.GetTempPath(), "panel-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(Path.Combine(root, "data"));
@@ -47,10 +47,10 @@ public class FlowTests
             TestEnv.Pump(() => File.Exists(Path.Combine(root, "media", "report.log")));
         }
         finally { Environment.SetEnvironmentVariable("DALNOREX_PANEL", null); }
-    }
+    });
 
     [Fact]
-    public void SignInOpensTheCatalogueAndLogoutClearsTheSession()
+    public void SignInOpensTheCatalogueAndLogoutClearsTheSession() => TestEnv.OnUi(() =>
     {
         LocalStore.ClearSessionAndCache();
         using var server = TestEnv.Server();
@@ -83,10 +83,10 @@ public class FlowTests
         TestEnv.Button(main, "⚙").PerformClick();
         TestEnv.Pump(() => !main.Visible);
         Assert.True(state.LogoutRequested);
-    }
+    });
 
     [Fact]
-    public void SectionListsCategoriesAndResumeBadges()
+    public void SectionListsCategoriesAndResumeBadges() => TestEnv.OnUi(() =>
     {
         LocalStore.SavePositions(new() { ["http://h/movie/u/p/2.mp4"] = new LocalStore.PositionEntry { Pos = 65_000, Len = 600_000 } });
         using var main = Main();
@@ -95,10 +95,10 @@ public class FlowTests
         var lists = TestEnv.All<ListBox>(main).Where(l => l.Visible).ToList();
         Assert.Equal(new object[] { "★ Favoritos", "Lançamentos 2026", "Ação" }, lists.Single(l => l.Items.Count == 3).Items.Cast<object>());
         Assert.Contains(lists.SelectMany(l => l.Items.Cast<object>()), r => r.ToString() == "Grande Lançamento   · Falta 9 min");
-    }
+    });
 
     [Fact]
-    public void SearchIgnoresAccentsAndAnEmptyQueryShowsNothing()
+    public void SearchIgnoresAccentsAndAnEmptyQueryShowsNothing() => TestEnv.OnUi(() =>
     {
         using var main = Main();
         TestEnv.Button(main, "Pesquisar").PerformClick();
@@ -111,10 +111,10 @@ public class FlowTests
         Assert.Equal(new[] { "Casa   · Série" }, results.Items.Cast<object>().Select(r => r.ToString()));
         query.Text = " ";
         Assert.Empty(results.Items);
-    }
+    });
 
     [Fact]
-    public void RenewalModalSnoozesForTheDayButNotWhenExpired()
+    public void RenewalModalSnoozesForTheDayButNotWhenExpired() => TestEnv.OnUi(() =>
     {
         var today = DateTime.Today;
         using (var main = Main(expiry: today.AddDays(2)))
@@ -135,10 +135,10 @@ public class FlowTests
             Assert.DoesNotContain(TestEnv.All<Button>(modal), b => b.Text == "Mais tarde");
             Assert.NotNull(main.BuildRenewalModal(today));
         }
-    }
+    });
 
     [Fact]
-    public void FullscreenEntersAndRestoresTheWindow()
+    public void FullscreenEntersAndRestoresTheWindow() => TestEnv.OnUi(() =>
     {
         using var main = Main();
         main.Bounds = new Rectangle(30, 40, 900, 600);
@@ -151,10 +151,10 @@ public class FlowTests
         TestEnv.Pump(() => main.Bounds == before);
         Assert.Equal(FormBorderStyle.Sizable, main.FormBorderStyle);
         Assert.Equal(SurfaceMode.Large, main.Player.Mode);
-    }
+    });
 
     [Fact]
-    public void EscapeFromASectionGoesHome()
+    public void EscapeFromASectionGoesHome() => TestEnv.OnUi(() =>
     {
         using var main = Main();
         main.Location = new Point(0, 0);
@@ -163,5 +163,5 @@ public class FlowTests
         var at = main.PointToScreen(new Point(400, 300));
         Process.Start("xdotool", $"mousemove {at.X} {at.Y} key Escape")!.WaitForExit();
         TestEnv.Pump(() => main.View == BackView.Home);
-    }
+    });
 }

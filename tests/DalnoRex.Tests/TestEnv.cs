@@ -1,4 +1,6 @@
+using System.Collections.Concurrent;
 using System.Diagnostics;
+using System.Runtime.ExceptionServices;
 using System.Net;
 using System.Net.Sockets;
 using DalnoRex.Stubs;
@@ -20,6 +22,11 @@ internal static class TestEnv
         Stubs = Path.Combine(dir.FullName, "stubs");
         if (!File.Exists(Path.Combine(Stubs, "media", ".done")))
             Process.Start("bash", Path.Combine(Stubs, "make-media.sh"))!.WaitForExit();
+        new Thread(() =>
+        {
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            foreach (var action in UiQueue.GetConsumingEnumerable()) action();
+        }) { IsBackground = true }.Start();
     }
 
     public static string Stubs { get; }
@@ -50,11 +57,24 @@ internal static class TestEnv
         }
     }
 
-    /// <summary>Forms' awaits come back to this thread, as in the program.</summary>
-    public static void Ui()
+    private static readonly BlockingCollection<Action> UiQueue = new();
+
+    /// <summary>
+    /// Runs a forms test on the one UI thread: Mono's WindowsFormsSynchronizationContext posts to the
+    /// thread that first used it, and the forms' awaits must come back to the thread they run on.
+    /// </summary>
+    public static void OnUi(Action body)
     {
-        Init();
-        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        Exception? error = null;
+        using var done = new ManualResetEventSlim();
+        UiQueue.Add(() =>
+        {
+            try { body(); }
+            catch (Exception e) { error = e; }
+            finally { done.Set(); }
+        });
+        done.Wait();
+        if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
     }
 
     public static IEnumerable<T> All<T>(Control root) where T : Control =>
