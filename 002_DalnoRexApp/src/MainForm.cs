@@ -228,7 +228,10 @@ internal sealed class MainForm : Form
 
     private void UpdateClock()
     {
-        _clock.Text = DateTime.Now.ToString("t", ClockCulture.Resolve(null));
+        var text = DateTime.Now.ToString("t", ClockCulture.Resolve(null));
+        // Só muda uma vez por minuto; só então a largura do relógio pede nova disposição.
+        if (_clock.Text == text) return;
+        _clock.Text = text;
         LayoutHome();
     }
 
