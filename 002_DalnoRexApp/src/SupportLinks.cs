@@ -2,7 +2,7 @@ using System.Diagnostics;
 
 namespace DalnoRex.App;
 
-/// <summary>Ligações abertas no navegador do sistema (no Mono, pelo xdg-open).</summary>
+/// <summary>Ligações abertas no navegador do sistema: no Windows pela shell, fora dele pelo xdg-open.</summary>
 internal static class SupportLinks
 {
     /// <summary>O número de suporte não está nas fontes: fica o endereço web do WhatsApp, sem número.</summary>
@@ -12,7 +12,13 @@ internal static class SupportLinks
 
     public static void Open(string url)
     {
-        try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); } catch { }
+        try
+        {
+            // O Mono não abre URLs pela shell (Win32Exception): entrega-as ao xdg-open.
+            if (Environment.OSVersion.Platform == PlatformID.Unix) Process.Start("xdg-open", url);
+            else Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
+        }
+        catch { }
     }
 }
 

@@ -138,6 +138,34 @@ public class FlowTests
     });
 
     [Fact]
+    public void RenovarOpensTheRenewalPageForThisUser() => TestEnv.OnUi(() =>
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "browser-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        var script = Path.Combine(dir, "browser.sh");
+        var opened = Path.Combine(dir, "opened.txt");
+        File.WriteAllText(script, "#!/bin/sh\necho \"$1\" >> \"" + opened + "\"\n");
+        Process.Start("chmod", "+x " + script)!.WaitForExit();
+        Environment.SetEnvironmentVariable("BROWSER", script);
+        Environment.SetEnvironmentVariable("DALNOREX_PANEL", "http://painel.test/app");
+        try
+        {
+            using var main = Main(expiry: DateTime.Today.AddDays(2));
+            LocalStore.SaveRenewalMarks("", "");
+            using var modal = main.BuildRenewalModal(DateTime.Today)!;
+            modal.Show();
+            TestEnv.Button(modal, "Renovar").PerformClick();
+            TestEnv.Pump(() => File.Exists(opened));
+            Assert.Equal("http://painel.test/pagar?user=ana\n", File.ReadAllText(opened));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("BROWSER", null);
+            Environment.SetEnvironmentVariable("DALNOREX_PANEL", null);
+        }
+    });
+
+    [Fact]
     public void FullscreenEntersAndRestoresTheWindow() => TestEnv.OnUi(() =>
     {
         using var main = Main();
