@@ -334,11 +334,7 @@ internal sealed class MainForm : Form
             RefreshRows();
         }
         else if (it.Section == M3u.Series)
-        {
-            var key = Favorites.KeyForSeries(it.Group, SeriesGrouper.ParseName(it.Name).BaseName);
-            var g = SeriesGrouper.Build(_state.Items).FirstOrDefault(x => FavoritesStore.ForSeries(x).Key == key);
-            if (g != null) OpenSeries(g);
-        }
+            OpenSeriesByKey(Favorites.KeyForSeries(it.Group, SeriesGrouper.ParseName(it.Name).BaseName));
         else
         {
             // Um canal toca com os canais da sua categoria em fila.
@@ -358,12 +354,18 @@ internal sealed class MainForm : Form
         RefreshRows();
     }
 
+    /// <summary>Abre a série com esta chave de favorito, se ainda estiver na lista.</summary>
+    private void OpenSeriesByKey(string key)
+    {
+        var g = SeriesGrouper.Build(_state.Items).FirstOrDefault(x => FavoritesStore.ForSeries(x).Key == key);
+        if (g != null) OpenSeries(g);
+    }
+
     private void OpenFavorite(FavoriteEntry fav)
     {
         if (fav.Section == M3u.Series)
         {
-            var g = SeriesGrouper.Build(_state.Items).FirstOrDefault(x => FavoritesStore.ForSeries(x).Key == fav.Key);
-            if (g != null) OpenSeries(g);
+            OpenSeriesByKey(fav.Key);
             return;
         }
         var it = _state.Items.FirstOrDefault(x => FavoritesStore.ForItem(x).Key == fav.Key);
