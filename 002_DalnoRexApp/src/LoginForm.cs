@@ -140,10 +140,11 @@ internal sealed class LoginForm : Form
         _user.Enabled = !busy;
         _pass.Enabled = !busy;
         _progress.Visible = busy;
+        // A new attempt starts plain; when it ends, the error colour and detail it set stay shown.
         if (busy) _progress.Value = 0;
-        _status.ForeColor = Theme.TextDim;
+        if (busy) _status.ForeColor = Theme.TextDim;
         _status.Text = status;
-        if (!busy) _detail.Text = "";
+        if (busy) _detail.Text = "";
     }
 
     private async Task TryLoginAsync(string user, string pass)
