@@ -710,6 +710,8 @@ internal sealed class PlayerSurface : UserControl
             menu.Items.Add(item);
         }
         if (!any) menu.Items.Add(new ToolStripMenuItem("(sem faixas de legenda)") { Enabled = false });
+        // Each opening builds a new menu, so it is released once closed, after a chosen item's Click.
+        menu.Closed += (_, _) => BeginInvoke(new Action(menu.Dispose));
         menu.Show(_controls, new Point(430, 0));
     }
 
