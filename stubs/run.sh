@@ -12,4 +12,4 @@ trap 'kill $server' EXIT
 sleep 1
 export DALNOREX_SERVER=http://127.0.0.1:$port DALNOREX_PANEL=http://127.0.0.1:$port
 export XDG_DATA_HOME="${1:-$PWD/.run-data}"
-mono 002_DalnoRexApp/bin/Debug/net48/DalnoRex.App.exe
+mono DalnoRex.App/bin/Debug/net48/DalnoRex.App.exe
