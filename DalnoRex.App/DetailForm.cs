@@ -28,7 +28,7 @@ internal sealed class DetailForm : Form
         // A position counts as resumable only above 5000 ms; e.g. 65000 shows "Continuar (1:05)".
         var store = LocalStore.LoadPositions();
         long saved = store.TryGetValue(movie.Url, out var e) ? e.Pos : 0;
-        var play = Theme.GoldButton(saved > 5000 ? "Continuar (" + FormatTime(saved) + ")" : "Ver agora", 200);
+        var play = Theme.GoldButton(saved > ResumeBadge.MinPositionMs ? "Continuar (" + FormatTime(saved) + ")" : "Ver agora", 200);
         play.Location = new Point(248, 356);
         play.Click += (_, _) =>
         {

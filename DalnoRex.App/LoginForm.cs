@@ -187,7 +187,7 @@ internal sealed class LoginForm : Form
             var outcome = await _client.LoginAsync(user, pass, progress, default);
             switch (outcome.Decision)
             {
-                case "m3u":
+                case DalnoRex.Core.AuthLogic.M3u:
                     _state.User = user;
                     _state.Pass = pass;
                     // The session is saved before the playlist is parsed. So if the parse throws,
@@ -200,12 +200,12 @@ internal sealed class LoginForm : Form
                     DialogResult = DialogResult.OK;
                     Close();
                     return;
-                case "invalid":
+                case DalnoRex.Core.AuthLogic.Invalid:
                     _status.ForeColor = Theme.Error;
                     _status.Text = "Utilizador ou senha inválidos.";
                     _detail.Text = outcome.Detail;
                     return;
-                case "network":
+                case DalnoRex.Core.AuthLogic.Network:
                     // Falha de rede com sessão válida guardada + cache local → entra à mesma.
                     var session = LocalStore.LoadSession();
                     // The cache is reused only for the same credentials that were last saved. A

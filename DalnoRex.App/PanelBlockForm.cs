@@ -91,7 +91,7 @@ internal sealed class PanelBlockForm : Form
     /// here must match the one used in RetryAsync or the dialog could close on a state it still
     /// displays as blocking.
     /// </summary>
-    private PanelBlockKind CurrentKind => PanelGate.Decide(_config, "1.9.0");
+    private PanelBlockKind CurrentKind => PanelGate.Decide(_config, PanelConfig.CurrentVersion);
 
     private void UpdateTexts()
     {
@@ -114,7 +114,7 @@ internal sealed class PanelBlockForm : Form
             // The config is replaced even when it still blocks, so the title and message below
             // reflect the newest panel answer.
             _config = r.Config;
-            if (PanelGate.Decide(_config, "1.9.0") == PanelBlockKind.None)
+            if (PanelGate.Decide(_config, PanelConfig.CurrentVersion) == PanelBlockKind.None)
             {
                 // Only a result that passes the gate is exposed to the caller; ReloadedResult
                 // stays null on cancel or close.

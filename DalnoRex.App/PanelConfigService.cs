@@ -77,7 +77,7 @@ internal static class PanelConfigService
         {
             using var cts = new CancellationTokenSource(FetchTimeout);
             using var content = new StringContent(
-                PanelReport.BuildJson("windows", "1.9.0"), System.Text.Encoding.UTF8, "application/json");
+                PanelReport.BuildJson("windows", PanelConfig.CurrentVersion), System.Text.Encoding.UTF8, "application/json");
             // The response is disposed unread; a non-success status is ignored just like a
             // failure.
             using var resp = await Client.PostAsync(baseUrl + "/report", content, cts.Token);

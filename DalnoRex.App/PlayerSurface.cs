@@ -601,10 +601,10 @@ internal sealed class PlayerSurface : UserControl
         // Resume only happens past 5 s, and only if the spot is more than 15 s before the end.
         // With a 600,000 ms length, 590,000 is ignored. If the length is still unknown, the saved
         // position is used anyway.
-        if (_positions.TryGetValue(Current.Url, out var saved) && saved.Pos > 5000)
+        if (_positions.TryGetValue(Current.Url, out var saved) && saved.Pos > ResumeBadge.MinPositionMs)
         {
             var len = _player.Length;
-            if (len <= 0 || saved.Pos < len - 15_000)
+            if (len <= 0 || saved.Pos < len - ResumeBadge.EndMarginMs)
                 _player.Time = saved.Pos;
         }
     }
@@ -765,7 +765,7 @@ internal sealed class PlayerSurface : UserControl
             SetChromeVisible(false);
         // Cursor.Hide is counted by Windows, so the flag keeps Hide and Show calls paired one to
         // one.
-        if (!_cursorHidden && idle >= 3)
+        if (!_cursorHidden && idle >= PlayerGestures.ChromeIdleHideSeconds)
         {
             Cursor.Hide();
             _cursorHidden = true;

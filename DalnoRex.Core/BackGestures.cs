@@ -4,9 +4,9 @@ public static class BackGestures
 {
     public static bool IsBackGesture(int msg, long wParam, long lParam) => msg switch
     {
-        0x0100 or 0x0104 => (int)(wParam & 0xFFFF) == 0x1B,
-        0x020B => (int)((wParam >> 16) & 0xFFFF) == 1,
-        0x0319 => (int)((lParam >> 16) & 0xFFF) == 1,
+        PlayerGestures.WmKeyDown or PlayerGestures.WmSysKeyDown => (wParam & 0xFFFF) == PlayerGestures.VkEscape,
+        PlayerGestures.WmXButtonDown => ((wParam >> 16) & 0xFFFF) == PlayerGestures.XButton1,
+        PlayerGestures.WmAppCommand => ((lParam >> 16) & 0xFFF) == PlayerGestures.AppCommandBrowserBackward,
         _ => false
     };
 
