@@ -21,7 +21,7 @@ public static class ConfigVault
 }
 
 /// <summary>Key material tables, stored XOR-masked.</summary>
-internal static class R1   // part 1: P0, P1
+internal static partial class KeyTables   // P0, P1
 {
     public const byte C0 = 0xBF;
     public const byte C1 = 0x05;
@@ -29,7 +29,7 @@ internal static class R1   // part 1: P0, P1
     public static readonly byte[] P1 = { 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
 }
 
-internal static class R2   // part 2: P2, P3
+internal static partial class KeyTables   // P2, P3
 {
     public const byte C2 = 0xAB;
     public const byte C3 = 0x12;
@@ -37,7 +37,7 @@ internal static class R2   // part 2: P2, P3
     public static readonly byte[] P3 = { 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
 }
 
-internal static class R3   // part 3: P4, P5, G0, G1
+internal static partial class KeyTables   // P4, P5, G0, G1
 {
     public const byte C4 = 0xF2;
     public const byte C5 = 0x1A;
@@ -52,16 +52,16 @@ internal static class R3   // part 3: P4, P5, G0, G1
 /// <summary>Key derivation and two-layer AES-GCM encryption used by <see cref="ConfigVault"/>.</summary>
 public static class VaultCore
 {
-    /// <summary>plan[s][i] = tab_part_s[i] XOR cross_xor[s]</summary>
+    /// <summary>material[s * 16 + i] = tabs[s][i] XOR cross[s]</summary>
     public static byte[] Material()
     {
-        var tabs = new[] { R1.P0, R1.P1, R2.P2, R2.P3, R3.P4, R3.P5 };
-        var cross = new byte[] { 0xBF, 0x05, 0xAB, 0x12, 0xF2, 0x1A };
-        var plan = new byte[96];
+        var tabs = new[] { KeyTables.P0, KeyTables.P1, KeyTables.P2, KeyTables.P3, KeyTables.P4, KeyTables.P5 };
+        var cross = new[] { KeyTables.C0, KeyTables.C1, KeyTables.C2, KeyTables.C3, KeyTables.C4, KeyTables.C5 };
+        var material = new byte[96];
         for (int s = 0; s < 6; s++)
             for (int i = 0; i < 16; i++)
-                plan[s * 16 + i] = (byte)(tabs[s][i] ^ cross[s]);
-        return plan;
+                material[s * 16 + i] = (byte)(tabs[s][i] ^ cross[s]);
+        return material;
     }
 
     /// <summary>32-byte fingerprint: G0 and G1 un-masked with their constants, concatenated in that order.</summary>
@@ -70,8 +70,8 @@ public static class VaultCore
         var fp = new byte[32];
         for (int b = 0; b < 16; b++)
         {
-            fp[b] = (byte)(R3.G0[b] ^ 0xE0);
-            fp[16 + b] = (byte)(R3.G1[b] ^ 0xD3);
+            fp[b] = (byte)(KeyTables.G0[b] ^ KeyTables.GC0);
+            fp[16 + b] = (byte)(KeyTables.G1[b] ^ KeyTables.GC1);
         }
         return fp;
     }
