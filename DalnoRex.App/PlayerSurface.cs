@@ -119,10 +119,10 @@ internal sealed class PlayerSurface : UserControl
         retryBtn.Location = new Point(20, 68);
         retryBtn.Click += (_, _) => { _errorPanel.Visible = false; PlayCurrent(); };
         _errorPanel.Controls.Add(retryBtn);
-        var backBtn = Theme.DarkButton("Ecrã inteiro", 130);
-        backBtn.Location = new Point(204, 68);
-        backBtn.Click += (_, _) => ToggleFullscreen();
-        _errorPanel.Controls.Add(backBtn);
+        var errorFsBtn = Theme.DarkButton("Ecrã inteiro", 130);
+        errorFsBtn.Location = new Point(204, 68);
+        errorFsBtn.Click += (_, _) => ToggleFullscreen();
+        _errorPanel.Controls.Add(errorFsBtn);
         _center.Controls.Add(_errorPanel);
         _errorPanel.BringToFront();
         _center.Resize += (_, _) => CenterErrorPanel();
@@ -221,12 +221,12 @@ internal sealed class PlayerSurface : UserControl
         // ===== Linha de ação (qualidade, velocidade, favorito) =====
         _actionBar = new Panel { Dock = DockStyle.Bottom, Height = 56, BackColor = Theme.Panel };
 
-        var q1 = Theme.Label("Qualidade", 9.5f, Theme.TextDim);
-        q1.Location = new Point(12, 20);
-        _actionBar.Controls.Add(q1);
-        var q2 = Theme.Label("Original (qualidade máxima)", 10f, Theme.TextMain);
-        q2.Location = new Point(76, 19);
-        _actionBar.Controls.Add(q2);
+        var qualityLabel = Theme.Label("Qualidade", 9.5f, Theme.TextDim);
+        qualityLabel.Location = new Point(12, 20);
+        _actionBar.Controls.Add(qualityLabel);
+        var qualityValue = Theme.Label("Original (qualidade máxima)", 10f, Theme.TextMain);
+        qualityValue.Location = new Point(76, 19);
+        _actionBar.Controls.Add(qualityValue);
 
         var rateLabel = Theme.Label("Velocidade", 9.5f, Theme.TextDim);
         rateLabel.Location = new Point(268, 20);
@@ -480,13 +480,13 @@ internal sealed class PlayerSurface : UserControl
         // Live streams get 2000 ms of network caching.
         if (Current.IsLive) _media.AddOption(":network-caching=2000");
         // SubSize 0 gives 32, 2 gives 64, and any other value, including unknown ones, gives 48.
-        var premiumCss = _settings.SubSize switch
+        var relFontSize = _settings.SubSize switch
         {
             0 => 32,
             2 => 64,
             _ => 48,
         };
-        _media.AddOption($":freetype-rel-fontsize={premiumCss}");
+        _media.AddOption($":freetype-rel-fontsize={relFontSize}");
 
         _player.Media = _media;
         _player.Volume = _volume.Value;
@@ -510,10 +510,9 @@ internal sealed class PlayerSurface : UserControl
         var gen = ++_tileGen;
         _tile.Image = null;
         if (string.IsNullOrEmpty(logo)) return;
-        var url = logo;
         _ = Task.Run(async () =>
         {
-            var img = await ImageCache.LoadAsync(url);
+            var img = await ImageCache.LoadAsync(logo);
             if (img == null) return;
             try
             {

@@ -19,16 +19,14 @@ namespace DalnoRex.Core
             for (int i = 0; i < chunks.Length; i++)
             {
                 string c = chunks[i].Trim();
-                int n = 0;
                 int di = 0;
                 while (di < c.Length && char.IsDigit(c[di]))
                     di++;
                 if (di == 0)
                     return false;
                 if (!int.TryParse(c[..di], System.Globalization.NumberStyles.None,
-                    System.Globalization.CultureInfo.InvariantCulture, out n))
+                    System.Globalization.CultureInfo.InvariantCulture, out nums[i]))
                     return false;
-                nums[i] = n;
             }
             parts = nums;
             return true;
